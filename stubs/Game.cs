@@ -183,13 +183,14 @@ public class ZDOMan
     }
 
     // Appends the objects whose zone lies within the near distance, in zones, of the given zone.
+    // m_objects holds only live objects, since DestroyZDO takes them out.
     public void FindSectorObjects(Vector2i zone, SimulationDistance area, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects)
     {
         var near = area.NearSimulationDistance;
         sectorObjects.AddRange(m_objects.Where(zdo =>
         {
             var at = ZoneSystem.GetZone(zdo.GetPosition());
-            return zdo.IsValid() && Math.Abs(at.x - zone.x) <= near && Math.Abs(at.y - zone.y) <= near;
+            return Math.Abs(at.x - zone.x) <= near && Math.Abs(at.y - zone.y) <= near;
         }));
     }
 }
