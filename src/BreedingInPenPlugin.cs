@@ -20,7 +20,7 @@ public class BreedingInPenPlugin : BaseUnityPlugin
     private static readonly int s_hasProcreationFields = "HasFieldsProcreation".GetStableHashCode();
     private static readonly int s_spawnOffsetField = "Procreation.m_spawnOffset".GetStableHashCode();
     private static readonly int s_spawnOffsetMaxField = "Procreation.m_spawnOffsetMax".GetStableHashCode();
-    private static readonly int KeyPlaced = "BreedingInPen_placed".GetStableHashCode();
+    private static readonly int s_placedField = "BreedingInPen_placed".GetStableHashCode();
 
     private readonly Dictionary<int, Breeder> _breeders = new Dictionary<int, Breeder>();
     private readonly Dictionary<int, List<int>> _parentsOf = new Dictionary<int, List<int>>();
@@ -228,7 +228,7 @@ public class BreedingInPenPlugin : BaseUnityPlugin
         // The spawn time is kept as DateTime ticks. A missing value of 0 means the age is unknown,
         // so the baby is not moved.
         var born = baby.GetLong(ZDOVars.s_spawnTime, 0);
-        if (born == 0 || !baby.GetBool(ZDOVars.s_tamed) || baby.GetBool(KeyPlaced) ||
+        if (born == 0 || !baby.GetBool(ZDOVars.s_tamed) || baby.GetBool(s_placedField) ||
             (ZNet.instance.GetTime() - new DateTime(born)).TotalSeconds > _newbornSeconds.Value) return;
 
         var position = baby.GetPosition();
@@ -255,7 +255,7 @@ public class BreedingInPenPlugin : BaseUnityPlugin
 
         // The mark is set even when no partner is found, so a baby born beside a lone mother is
         // not searched for again on every check until it ages out.
-        baby.Set(KeyPlaced, true);
+        baby.Set(s_placedField, true);
 
         if (partner == null) return;
 
