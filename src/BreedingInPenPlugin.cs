@@ -146,10 +146,10 @@ public class BreedingInPenPlugin : BaseUnityPlugin
         _young.Clear();
         _seen.Clear();
 
-        var near = ZNet.instance.GetSyncedSimulationDistance();
+        var distance = ZNet.instance.GetSyncedSimulationDistance();
         // Only the near simulation area is searched, with no far ring, because creatures only
         // breed and get born where they are simulated.
-        var sectors = new SimulationDistance(near.NearSimulationDistance, 0, near.IsClassic);
+        var sectors = new SimulationDistance(distance.NearSimulationDistance, 0, distance.IsClassic);
         var positions = ZNet.instance.GetPeers().Select(p => p.GetRefPos()).ToList();
         if (!ZNet.instance.IsDedicated()) positions.Add(ZNet.instance.GetReferencePosition());
 
@@ -191,8 +191,8 @@ public class BreedingInPenPlugin : BaseUnityPlugin
         zdo.Set(s_hasFields, true);
         zdo.Set(s_hasProcreationFields, true);
 
-        var real = Replace(zdo, zdo.GetPosition());
-        Debug($"{breeder.Name} {zdo.m_uid}: breeding limit {zdo.GetInt(s_maxCreaturesField, breeder.Default)}, birth at parent {atParent}; replaced by {real.m_uid}.");
+        var copy = Replace(zdo, zdo.GetPosition());
+        Debug($"{breeder.Name} {zdo.m_uid}: breeding limit {zdo.GetInt(s_maxCreaturesField, breeder.Default)}, birth at parent {atParent}; replaced by {copy.m_uid}.");
     }
 
     // An unset ZDO field means the game uses the prefab value, so it can be either set
